@@ -93,7 +93,6 @@ namespace Obravel.Scheduler.Queue
                     // A task equal to one already queued (same type and subtype) is dropped and
                     // gets no new record.
                     if (this._pendingTasks.Contains(task)) return;
-                    _pendingTasks.Enqueue(task);
 
                     var taskResult = JobService.AddJob(
                             task.GetJobType(),
@@ -101,9 +100,10 @@ namespace Obravel.Scheduler.Queue
                             task.JobDescription,
                             task.Priority, dbCtx);
                     dbCtx.SaveChanges();
-                    // The record Id exists only after SaveChanges. The lock stops GetTask from
-                    // taking the task before RecordId is set.
+                    // The record Id exists only after SaveChanges, so the task is queued only
+                    // once its record is saved.
                     task.RecordId = taskResult.Id;
+                    _pendingTasks.Enqueue(task);
                 }
             }
         }

@@ -88,6 +88,20 @@ namespace Tests
             }
         }
 
+        private static void ThrowsWhileTheTableIsUnreachable(Action action)
+        {
+            var connection = Environment.GetEnvironmentVariable("SCHEDULER_DB");
+            Environment.SetEnvironmentVariable("SCHEDULER_DB", connection + ";Port=1");
+            try
+            {
+                Assert.ThrowsAny<Exception>(action);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SCHEDULER_DB", connection);
+            }
+        }
+
         private static Job TakeAndRun(Probe task)
         {
             task.Execute();
@@ -124,6 +138,11 @@ namespace Tests
             Assert.False(TasksQueue.Instance.HasTasks);
             duplicate.Execute();
             Assert.NotEqual(0, duplicate.RecordId);
+
+            var unsaved = new Probe(2);
+            ThrowsWhileTheTableIsUnreachable(unsaved.Execute);
+            unsaved.Execute();
+            Assert.NotEqual(0, unsaved.RecordId);
         }
 
         [Fact]
