@@ -127,13 +127,14 @@ namespace Obravel.Scheduler.Queue
             {
                 // Once this task is dequeued, another task of the same kind can be registered
                 // while this one runs.
-                var task = _pendingTasks.Dequeue();
+                var task = _pendingTasks.First();
                 using (var dbCtx = SchedulerContext.Create())
                 {
                     // Stamps the start time. UpdateTask writes the finish time.
                     JobService.UpdateJob(task.RecordId, JobStatus.ExecutionStarted, DateTime.UtcNow, null, null, dbCtx);
                     dbCtx.SaveChanges();
                 }
+                _pendingTasks.Dequeue();
                 return task;
             }
         }

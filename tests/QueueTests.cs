@@ -162,6 +162,10 @@ namespace Tests
             var job = Record(high.RecordId);
             Assert.Equal(JobStatus.ExecutionStarted, job.Status);
             Assert.NotNull(job.StartTime);
+
+            low.Execute();
+            ThrowsWhileTheTableIsUnreachable(() => TasksQueue.Instance.GetTask());
+            Assert.Same(low, TasksQueue.Instance.GetTask());
         }
 
         [Fact]
