@@ -17,7 +17,7 @@ namespace Obravel.Scheduler.Queue
         public long RecordId { get; set; }
         public int MaxOperationTime { get; set; }
 
-        private DateTime _starTime;
+        private DateTime _startTime;
         private BackgroundWorker _timeoutWorker;
         protected readonly StringBuilder Comments;
 
@@ -118,7 +118,7 @@ namespace Obravel.Scheduler.Queue
 
         private void TryCatch(Action action)
         {
-            _starTime = DateTime.UtcNow;
+            _startTime = DateTime.UtcNow;
             // Stays Error unless the action returns normally.
             var status = JobStatus.Error;
             try
@@ -145,7 +145,7 @@ namespace Obravel.Scheduler.Queue
             }
             finally
             {
-                Log.w("Scheduler {0} - {1}", this.GetType().Name, (DateTime.UtcNow - _starTime).ToString("c"));
+                Log.w("Scheduler {0} - {1}", this.GetType().Name, (DateTime.UtcNow - _startTime).ToString("c"));
                 this.StopWatcher();
                 this.Finally();
                 // Runs on every outcome, so the job record always gets the final status and
