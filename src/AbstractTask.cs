@@ -47,7 +47,7 @@ namespace Obravel.Scheduler.Queue
 
         private void StartWatcher()
         {
-            var currentTime = DateTime.UtcNow;
+            var startTime = DateTime.UtcNow;
             _timeoutWorker = new BackgroundWorker()
             {
                 WorkerSupportsCancellation = true,
@@ -55,7 +55,7 @@ namespace Obravel.Scheduler.Queue
             };
             _timeoutWorker.DoWork += bw_DoWork;
             // Captures the thread running the task so the watcher can abort it.
-            var _params = new object[] { currentTime, this.MaxOperationTime, Thread.CurrentThread };
+            var _params = new object[] { startTime, this.MaxOperationTime, Thread.CurrentThread };
             _timeoutWorker.RunWorkerAsync(_params);
         }
 
@@ -88,11 +88,11 @@ namespace Obravel.Scheduler.Queue
                 var parameters = e.Argument as object[];
                 if (parameters == null) break;
 
-                var currentTime = (DateTime)parameters[0];
+                var startTime = (DateTime)parameters[0];
                 var operationTime = (int)parameters[1];
                 var t = (Thread)parameters[2];
 
-                if (currentTime.AddSeconds(operationTime) < DateTime.UtcNow)
+                if (startTime.AddSeconds(operationTime) < DateTime.UtcNow)
                 {
                     t.Abort();
                     worker.CancelAsync();
