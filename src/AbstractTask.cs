@@ -55,8 +55,7 @@ namespace Obravel.Scheduler.Queue
             };
             _timeoutWorker.DoWork += bw_DoWork;
             // Captures the thread running the task so the watcher can abort it.
-            var _params = new object[] { startTime, this.MaxOperationTime, Thread.CurrentThread };
-            _timeoutWorker.RunWorkerAsync(_params);
+            _timeoutWorker.RunWorkerAsync(new object[] { startTime, this.MaxOperationTime, Thread.CurrentThread });
         }
 
         private void StopWatcher()
