@@ -164,13 +164,13 @@ namespace Obravel.Scheduler.Queue
         {
             var other = obj as AbstractTask;
             if (other == null) return -1;
-            return (short)((int)Priority - (int)other.Priority);
+            return (int)Priority - (int)other.Priority;
         }
 
         public int CompareTo(AbstractTask other)
         {
             if (other == null) return -1;
-            return (short)Priority - (short)other.Priority;
+            return (int)Priority - (int)other.Priority;
         }
 
         public override bool Equals(object obj)
